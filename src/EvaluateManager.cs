@@ -449,9 +449,8 @@ namespace TelsaVex.Services
             if (node.HasChildNodes)
             {
                 XmlNodeList xList = node.ChildNodes;
-                // Removing a child shrinks the live list, so the next node moves down to index i
-                // and is skipped. A single call can therefore leave every second record in place.
-                for (int i = 0; i < xList.Count; i++)
+                // Removing a child shrinks the live list, so the loop counts down.
+                for (int i = xList.Count - 1; i >= 0; i--)
                 {
                     if (xList[i].Name == nodeTag)
                         xList[i].ParentNode.RemoveChild(xList[i]);

@@ -177,10 +177,10 @@ namespace TelsaVex.Services
                     return;
                 }
                 IoBuffer message = e.Message as IoBuffer;
-                // Incoming datagrams are decoded as GBK and only logged. They are not passed on to
-                // RevMessageEvent.
+                // Incoming datagrams are decoded as GBK, logged, and handed on to RevMessageEvent.
                 string msg = message.GetString(System.Text.Encoding.GetEncoding("gbk"));
                 NTrace.LogAppMessage(App.AppName, LocalizationManager.Get("parsedthemessage") +"=>{0}", msg);
+                OnRevMessage(msg);
             }
             catch (Exception ex)
             {
