@@ -115,7 +115,7 @@ namespace TelsaVex.Tests
         }
 
         [Fact]
-        public void A_pushed_gbk_datagram_reaches_RevMessageEvent_and_an_idle_session_closes_once_CanExit_is_set()
+        public void A_pushed_gbk_datagram_reaches_RevMessageEvent_an_idle_session_closes_once_CanExit_is_set_and_closing_down_ends_it()
         {
             BlockingCollection<string> pushed = new BlockingCollection<string>();
             MinaManager.MessageSendHander handler = pushed.Add;
@@ -132,6 +132,13 @@ namespace TelsaVex.Tests
 
                     MinaManager.CanExit = true;
                     Assert.True(SpinWait.SpinUntil(() => MinaManager.HasError, 10000));
+
+                    // Closing down clears the flags, and nothing more is heard.
+                    MinaManager.ConnectorClose();
+                    MinaManager.AcceptorClose();
+                    Assert.False(MinaManager.HasError || MinaManager.CanExit);
+                    client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Parse("127.0.0.2"), App.CaldeZoPort));
+                    Assert.False(pushed.TryTake(out _, 1000));
                 }
             }
             finally
