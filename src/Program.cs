@@ -26,6 +26,9 @@ namespace TelsaVex
 
         private static readonly string WinNumber = ConfigurationManager.AppSettings["WinNumber"];
 
+        /// <summary>This machine's address, sent with each request.</summary>
+        private static readonly string Address = LocalAddress();
+
         public static void Main()
         {
             MinaManager.AcceptorInit();
@@ -130,7 +133,7 @@ namespace TelsaVex
         {
             RequestModel request = new RequestModel
             {
-                Address = LocalAddress(),
+                Address = Address,
                 WinNumber = WinNumber,
                 Account = account,
                 Cmd = cmd,
