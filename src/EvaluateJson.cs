@@ -14,6 +14,7 @@ namespace TelsaVex.Models
         /// <summary>柜员资料 (他机登录)</summary>
         public Teller teller { get; set; }
         public string pwd { get; set; }
+        public string newPwd { get; set; }
         public string showtext { get; set; }
         public string soundtext { get; set; }
         /// <summary>显示时长 (seconds)</summary>

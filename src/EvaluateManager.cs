@@ -128,11 +128,11 @@ namespace TelsaVex.Services
         /// <param name="newPwd">新密码</param>
         public void ChangePwd(string account, string pwd, string newPwd)
         {
-            // Only the command and pwd are sent. The account and newPwd arguments do not reach the
-            // terminal.
             EvaluateJson data = new EvaluateJson();
             data.command = "changepwd";
+            data.account = account;
             data.pwd = pwd;
+            data.newPwd = newPwd;
             Send(data);
         }
 
@@ -437,8 +437,9 @@ namespace TelsaVex.Services
                         doc.Save(path);
                     }
                 }
-                catch (Exception)
+                catch (Exception ee)
                 {
+                    nlog.Error(ee);
                 }
             }
         }
@@ -467,14 +468,16 @@ namespace TelsaVex.Services
             {
                 return;
             }
-            // The file is loaded and parsed before the lock is taken. A rating saved between this
-            // load and the Save below is overwritten and lost.
             document.Load(path);
             List<EvaluateJson> json_list = GetDataFromXml(path);
             if (json_list.Count > 0)
             {
                 lock (objectLock)
                 {
+                    // The file is read again under the lock, so a rating saved since the reads
+                    // above is resent too, not cleared unsent.
+                    document.Load(path);
+                    json_list = GetDataFromXml(path);
                     // The records are cleared before they are resent. Any record that fails again
                     // is appended back by SaveXml, so each record lives in the file only once.
                     DeleteXml("EvaluateJson", document);
@@ -507,9 +510,8 @@ namespace TelsaVex.Services
                     string outMessage = string.Empty;
                     if (!HttpHelper.GetReponseBool(requestUrl, out outMessage, 15000))
                     {
-                        // The copy leaves clientTime unchanged, so the age rule in
-                        // PostEvaluateResult still applies to it. ReadXml itself never checks that
-                        // age, so a retried record can be saved again and again with no limit.
+                        // The copy leaves clientTime unchanged, and the same one-day age rule as in
+                        // PostEvaluateResult decides whether it is saved again.
                         EvaluateJson jsonsql = new EvaluateJson();
                         jsonsql.account = item.account;
                         jsonsql.clientTime = item.clientTime;
@@ -519,7 +521,11 @@ namespace TelsaVex.Services
                         jsonsql.ticket = item.ticket;
                         jsonsql.deviceId = item.deviceId;
                         jsonsql.groupId = item.groupId;
-                        SaveXml(jsonsql);
+                        DateTime start = System.TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
+                        if (start.AddMilliseconds(double.Parse(item.clientTime)).AddDays(1) >= DateTime.Now)
+                        {
+                            SaveXml(jsonsql);
+                        }
                     }
                 }
             }

@@ -255,10 +255,11 @@ namespace TelsaVex.Services
                     {
                         if (e.Message != null)
                         {
-                            // Deserialization failures are logged, and responseModel stays null.
-                            // The finally block still sets isReceived, so success can be called
-                            // with null.
-                            responseModel = JsonConvert.DeserializeObject<ResponseModel>(e.Message.ToString());
+                            // The reply is kept on its own session, so overlapping requests each
+                            // see theirs. Deserialization failures are logged, and the reply stays
+                            // null. The finally block still marks the session as received, so
+                            // success can be called with null.
+                            e.Session.SetAttribute("responseModel", JsonConvert.DeserializeObject<ResponseModel>(e.Message.ToString()));
                             
                         }
                     }
@@ -268,7 +269,7 @@ namespace TelsaVex.Services
                     }
                     finally
                     {
-                        isReceived = true;
+                        e.Session.SetAttribute("isReceived", true);
                         e.Session.Close(true);//关闭此会话
                     }
                 });
@@ -289,24 +290,28 @@ namespace TelsaVex.Services
         public delegate void SendSuccessHandle(ResponseModel model);
         public delegate void SendErrorHandle(string msg);
 
-        /// <summary>
-        /// These fields are shared static state. Two requests in flight at once reset each other's
-        /// flag and reply, and can see each other's reply.
-        /// </summary>
-        private static bool isReceived = false;
-        private static ResponseModel responseModel = null;
         public static void ConnectorSend(RequestModel request, SendSuccessHandle success, SendErrorHandle error)
         {
             try
             {
-                // Connect and Write run on a background thread, so their exceptions do not reach
-                // the catch blocks below. Those blocks only cover starting the thread.
+                // Connect and Write run on a background thread, so their exceptions are caught
+                // there. The catch blocks below only cover starting the thread.
                 new Thread(new ParameterizedThreadStart((o) =>
                 {
-                    isReceived = false;
-                    responseModel = null;
-                    IoSession session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
-                    session.Write(JsonConvert.SerializeObject(request));
+                    IoSession session;
+                    try
+                    {
+                        session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
+                        session.Write(JsonConvert.SerializeObject(request));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (error != null)
+                        {
+                            error(ex is SocketException ? LocalizationManager.Get("Connectionfailed") : ex.Message);
+                        }
+                        return;
+                    }
                     // App.RequestTimeout is given in seconds, and the loop below polls every 100
                     // ms. For example, 5 seconds gives 5000 ms, which is 50 polls.
                     int s = App.RequestTimeout * 1000;
@@ -314,16 +319,18 @@ namespace TelsaVex.Services
                     {
                         if (s <= 1)
                         {
-                            // The error callback is called here without the null check used in the
-                            // catch blocks.
-                            error(LocalizationManager.Get("Requesttimedout"));
+                            session.Close(true);
+                            if (error != null)
+                            {
+                                error(LocalizationManager.Get("Requesttimedout"));
+                            }
                             break;
                         }
-                        if (isReceived)
+                        if (session.ContainsAttribute("isReceived"))
                         {
                             if (success != null)
                             {
-                                success(responseModel);
+                                success(session.GetAttribute("responseModel") as ResponseModel);
                             }
                             break;
                         }
@@ -354,10 +361,20 @@ namespace TelsaVex.Services
             {
                 new Thread(new ParameterizedThreadStart((o) =>
                 {
-                    isReceived = false;
-                    responseModel = null;
-                    IoSession session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
-                    session.Write(JsonConvert.SerializeObject(request));
+                    IoSession session;
+                    try
+                    {
+                        session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
+                        session.Write(JsonConvert.SerializeObject(request));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (error != null)
+                        {
+                            error(ex is SocketException ? LocalizationManager.Get("Connectionfailed") : ex.Message);
+                        }
+                        return;
+                    }
                     // In this overload requestTimeout is already in milliseconds. For example,
                     // 3000 gives about 30 polls.
                     int s = requestTimeout;
@@ -365,14 +382,18 @@ namespace TelsaVex.Services
                     {
                         if (s <= 1)
                         {
-                            error(LocalizationManager.Get("CallingTimeOut"));
+                            session.Close(true);
+                            if (error != null)
+                            {
+                                error(LocalizationManager.Get("CallingTimeOut"));
+                            }
                             break;
                         }
-                        if (isReceived)
+                        if (session.ContainsAttribute("isReceived"))
                         {
                             if (success != null)
                             {
-                                success(responseModel);
+                                success(session.GetAttribute("responseModel") as ResponseModel);
                             }
                             break;
                         }

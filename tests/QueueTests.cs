@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -82,6 +83,13 @@ namespace TelsaVex.Tests
             Assert.True(reply.Success);
             Assert.Equal("已收到 Q,1001,密码,", reply.Msg);
             Assert.Equal("s1", reply.Session);
+
+            // Two requests at overlapping times each get their own reply.
+            BlockingCollection<string> sessions = new BlockingCollection<string>();
+            MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Pause(), Session = "s2" }, r => sessions.Add("s2:" + r.Session), sessions.Add);
+            Take(requests);
+            MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Call(), Session = "s3" }, r => sessions.Add("s3:" + r.Session), sessions.Add, 3000);
+            Assert.Equal(new[] { "s2:s2", "s3:s3" }, new[] { Take(sessions), Take(sessions) }.OrderBy(x => x));
         }
 
         [Fact]
@@ -107,11 +115,19 @@ namespace TelsaVex.Tests
                 App.CaldeZoPort = ((IPEndPoint)unused.Client.LocalEndPoint).Port;
             }
             BlockingCollection<string> errors = new BlockingCollection<string>();
+            // A caller that passes no error callback sees nothing when its request times out.
+            MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Pause() }, reply => errors.Add("reply"), null);
+            MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Call() }, reply => errors.Add("reply"), null, 500);
             MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Pause() }, reply => errors.Add("reply"), errors.Add);
             Assert.Equal("请求超时", Take(errors));
 
             MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Call() }, reply => errors.Add("reply"), errors.Add, 500);
             Assert.Equal("呼叫超时", Take(errors));
+
+            // A server address that Connect cannot take ends in the error callback, with its text.
+            App.CaldeZoIP = "localhost";
+            MinaManager.ConnectorSend(new RequestModel { Cmd = MessageManager.GetMsg_Pause() }, reply => errors.Add("reply"), errors.Add);
+            Assert.Equal(Assert.Throws<FormatException>(() => IPAddress.Parse("localhost")).Message, Take(errors));
         }
 
         [Fact]

@@ -167,6 +167,8 @@ namespace TelsaVex.Tests
             Assert.Equal("{\"command\":\"tips\",\"showtext\":\"暂停服务\",\"soundtext\":\"暂停\",\"showtime\":3,\"showphoto\":\"0\"}", peers.Read());
             manager.Evaluate("请评价", "A001", "1");
             Assert.Equal("{\"command\":\"evaluate\",\"soundtext\":\"请评价\",\"ticket\":\"A001\",\"counterno\":\"1\"}", peers.Read());
+            manager.ChangePwd("1001", "123456", "654321");
+            Assert.Equal("{\"command\":\"changepwd\",\"account\":\"1001\",\"pwd\":\"123456\",\"newPwd\":\"654321\"}", peers.Read());
             StaticHelper.CurrentUser = new UserInfo { Account = "1001", PhotoHash = "h1" };
             manager.Login(0);
             Assert.Equal("{\"command\":\"login\",\"account\":\"1001\",\"photoHash\":\"h1\"}", peers.Read());

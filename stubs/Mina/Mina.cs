@@ -2,6 +2,7 @@
 // TelsaVex.Services.MinaManager calls, and does the work over System.Net.Sockets UDP: one datagram a
 // message, a filter chain between the socket and the handlers, and one session per remote endpoint.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -82,6 +83,7 @@ namespace Mina.Core.Session
     public class IoSession
     {
         private readonly AbstractIoService service;
+        private readonly ConcurrentDictionary<object, object> attributes = new ConcurrentDictionary<object, object>();
 
         internal IoSession(AbstractIoService service, UdpSocket socket, EndPoint remote)
         {
@@ -101,6 +103,23 @@ namespace Mina.Core.Session
         {
             IoBuffer buffer = (IoBuffer)service.FilterChain.Writing(this, message);
             Socket.SendTo(buffer.Bytes, Remote);
+        }
+
+        /// <summary>Values kept with this session, by key, for its handlers and its caller.</summary>
+        public object GetAttribute(object key)
+        {
+            object value;
+            return attributes.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void SetAttribute(object key, object value)
+        {
+            attributes[key] = value;
+        }
+
+        public bool ContainsAttribute(object key)
+        {
+            return attributes.ContainsKey(key);
         }
 
         public void Close(bool immediately)
