@@ -468,13 +468,12 @@ namespace TelsaVex.Services
             {
                 return;
             }
-            document.Load(path);
             List<EvaluateJson> json_list = GetDataFromXml(path);
             if (json_list.Count > 0)
             {
                 lock (objectLock)
                 {
-                    // The file is read again under the lock, so a rating saved since the reads
+                    // The file is read again under the lock, so a rating saved since the read
                     // above is resent too, not cleared unsent.
                     document.Load(path);
                     json_list = GetDataFromXml(path);
