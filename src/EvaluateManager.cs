@@ -47,7 +47,7 @@ namespace TelsaVex.Services
         private SerialPort serialPort = new SerialPort(App.EvaluateSerialPortName, 115200
           , Parity.None, 8, StopBits.One);
 
-        private System.Timers.Timer aTimer = new System.Timers.Timer();
+        private System.Timers.Timer retryTimer = new System.Timers.Timer();
 
         public EvaluateManager()
         {
@@ -60,9 +60,9 @@ namespace TelsaVex.Services
             // The retry pass runs once a minute on a thread-pool thread. It keeps running even
             // when the terminal is disabled, because the XML retry does not depend on the serial
             // port.
-            aTimer.Interval = 60000;
-            aTimer.Elapsed += ReadXml;
-            aTimer.Start();
+            retryTimer.Interval = 60000;
+            retryTimer.Elapsed += ReadXml;
+            retryTimer.Start();
            
         }
 
@@ -199,19 +199,19 @@ namespace TelsaVex.Services
                     // method set.
                     setting.NullValueHandling = NullValueHandling.Ignore; //忽略空值
                     string toSendData = Newtonsoft.Json.JsonConvert.SerializeObject(json, setting);//序列化
-                    string sss = string.Empty;
+                    string hexText = string.Empty;
                     // The terminal takes GB2312 bytes. Characters that GB2312 cannot encode are
                     // not sent as written.
                     byte[] bytes = System.Text.Encoding.GetEncoding("GB2312").GetBytes(toSendData);
                     serialPort.Write(bytes, 0, bytes.Length);
                     for (int i = 0; i < bytes.Length; i++)
                     {
-                        sss = sss + bytes[i].ToString("X2") + " ";
+                        hexText = hexText + bytes[i].ToString("X2") + " ";
                     }
                     // The bytes are turned into hex text and decoded back, and the result is
                     // discarded. This round trip throws if the hex is malformed, and any throw is
                     // logged by the catch below.
-                    UnHex(sss, "GB2312");
+                    UnHex(hexText, "GB2312");
                    
                 }
                 catch (Exception ee)
@@ -422,18 +422,18 @@ namespace TelsaVex.Services
                     else
                     {
                         doc.Load(path);
-                        XmlNode xmlnodes = doc.SelectSingleNode("Data");
-                        XmlElement records2 = doc.CreateElement("EvaluateJson");
-                        records2.SetAttribute("DeviceId", json.deviceId);
-                        records2.SetAttribute("GroupId", json.groupId);
-                        records2.SetAttribute("Account", json.account);
-                        records2.SetAttribute("CounterNo", json.counterno);
-                        records2.SetAttribute("Ticket", json.ticket);
-                        records2.SetAttribute("BusinessTypeCode", "");
-                        records2.SetAttribute("Score", json.score);
-                        records2.SetAttribute("ScoreText", json.scoreText);
-                        records2.SetAttribute("ClientTime", json.clientTime);
-                        xmlnodes.AppendChild(records2);
+                        XmlNode root = doc.SelectSingleNode("Data");
+                        XmlElement record = doc.CreateElement("EvaluateJson");
+                        record.SetAttribute("DeviceId", json.deviceId);
+                        record.SetAttribute("GroupId", json.groupId);
+                        record.SetAttribute("Account", json.account);
+                        record.SetAttribute("CounterNo", json.counterno);
+                        record.SetAttribute("Ticket", json.ticket);
+                        record.SetAttribute("BusinessTypeCode", "");
+                        record.SetAttribute("Score", json.score);
+                        record.SetAttribute("ScoreText", json.scoreText);
+                        record.SetAttribute("ClientTime", json.clientTime);
+                        root.AppendChild(record);
                         doc.Save(path);
                     }
                 }
@@ -511,19 +511,19 @@ namespace TelsaVex.Services
                     {
                         // The copy leaves clientTime unchanged, and the same one-day age rule as in
                         // PostEvaluateResult decides whether it is saved again.
-                        EvaluateJson jsonsql = new EvaluateJson();
-                        jsonsql.account = item.account;
-                        jsonsql.clientTime = item.clientTime;
-                        jsonsql.counterno = item.counterno;
-                        jsonsql.scoreText = item.scoreText;
-                        jsonsql.score = item.score;
-                        jsonsql.ticket = item.ticket;
-                        jsonsql.deviceId = item.deviceId;
-                        jsonsql.groupId = item.groupId;
+                        EvaluateJson retryJson = new EvaluateJson();
+                        retryJson.account = item.account;
+                        retryJson.clientTime = item.clientTime;
+                        retryJson.counterno = item.counterno;
+                        retryJson.scoreText = item.scoreText;
+                        retryJson.score = item.score;
+                        retryJson.ticket = item.ticket;
+                        retryJson.deviceId = item.deviceId;
+                        retryJson.groupId = item.groupId;
                         DateTime start = System.TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
                         if (start.AddMilliseconds(double.Parse(item.clientTime)).AddDays(1) >= DateTime.Now)
                         {
-                            SaveXml(jsonsql);
+                            SaveXml(retryJson);
                         }
                     }
                 }
