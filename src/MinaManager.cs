@@ -314,10 +314,10 @@ namespace TelsaVex.Services
                     }
                     // App.RequestTimeout is given in seconds, and the loop below polls every 100
                     // ms. For example, 5 seconds gives 5000 ms, which is 50 polls.
-                    int s = App.RequestTimeout * 1000;
+                    int remainingMillis = App.RequestTimeout * 1000;
                     while (true)
                     {
-                        if (s <= 1)
+                        if (remainingMillis <= 1)
                         {
                             session.Close(true);
                             if (error != null)
@@ -334,7 +334,7 @@ namespace TelsaVex.Services
                             }
                             break;
                         }
-                        s -= 100;
+                        remainingMillis -= 100;
                         Thread.Sleep(100);
                     }
                 })) { IsBackground = true }.Start();
@@ -377,10 +377,10 @@ namespace TelsaVex.Services
                     }
                     // In this overload requestTimeout is already in milliseconds. For example,
                     // 3000 gives about 30 polls.
-                    int s = requestTimeout;
+                    int remainingMillis = requestTimeout;
                     while (true)
                     {
-                        if (s <= 1)
+                        if (remainingMillis <= 1)
                         {
                             session.Close(true);
                             if (error != null)
@@ -397,7 +397,7 @@ namespace TelsaVex.Services
                             }
                             break;
                         }
-                        s -= 100;
+                        remainingMillis -= 100;
                         Thread.Sleep(100);
                     }
                 })) { IsBackground = true }.Start();
