@@ -290,6 +290,29 @@ namespace TelsaVex.Services
         public delegate void SendSuccessHandle(ResponseModel model);
         public delegate void SendErrorHandle(string msg);
 
+        /// <summary>
+        /// Connects to the queue server and writes the request. On failure, error gets
+        /// Connectionfailed for a SocketException, else the exception's message, and the
+        /// result is null.
+        /// </summary>
+        private static IoSession ConnectAndWrite(RequestModel request, SendErrorHandle error)
+        {
+            try
+            {
+                IoSession session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
+                session.Write(JsonConvert.SerializeObject(request));
+                return session;
+            }
+            catch (Exception ex)
+            {
+                if (error != null)
+                {
+                    error(ex is SocketException ? LocalizationManager.Get("Connectionfailed") : ex.Message);
+                }
+                return null;
+            }
+        }
+
         public static void ConnectorSend(RequestModel request, SendSuccessHandle success, SendErrorHandle error)
         {
             try
@@ -298,20 +321,8 @@ namespace TelsaVex.Services
                 // there. The catch blocks below only cover starting the thread.
                 new Thread(new ParameterizedThreadStart((o) =>
                 {
-                    IoSession session;
-                    try
-                    {
-                        session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
-                        session.Write(JsonConvert.SerializeObject(request));
-                    }
-                    catch (Exception ex)
-                    {
-                        if (error != null)
-                        {
-                            error(ex is SocketException ? LocalizationManager.Get("Connectionfailed") : ex.Message);
-                        }
-                        return;
-                    }
+                    IoSession session = ConnectAndWrite(request, error);
+                    if (session == null) { return; }
                     // App.RequestTimeout is given in seconds, and the loop below polls every 100
                     // ms. For example, 5 seconds gives 5000 ms, which is 50 polls.
                     int remainingMillis = App.RequestTimeout * 1000;
@@ -361,20 +372,8 @@ namespace TelsaVex.Services
             {
                 new Thread(new ParameterizedThreadStart((o) =>
                 {
-                    IoSession session;
-                    try
-                    {
-                        session = connector.Connect(new IPEndPoint(IPAddress.Parse(App.CaldeZoIP), App.CaldeZoPort)).Await().Session;
-                        session.Write(JsonConvert.SerializeObject(request));
-                    }
-                    catch (Exception ex)
-                    {
-                        if (error != null)
-                        {
-                            error(ex is SocketException ? LocalizationManager.Get("Connectionfailed") : ex.Message);
-                        }
-                        return;
-                    }
+                    IoSession session = ConnectAndWrite(request, error);
+                    if (session == null) { return; }
                     // In this overload requestTimeout is already in milliseconds. For example,
                     // 3000 gives about 30 polls.
                     int remainingMillis = requestTimeout;
